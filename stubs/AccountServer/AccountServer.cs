@@ -19,7 +19,7 @@ public sealed class AccountServer
     private readonly object gate = new object();
     private readonly Dictionary<string, string> passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     // Each of these maps a token, code or order id to its account's email.
-    private readonly Dictionary<string, string> sessions = new Dictionary<string, string>(), resetCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), recoveries = new Dictionary<string, string>(), orders = new Dictionary<string, string>();
+    private readonly Dictionary<string, string> sessions = new Dictionary<string, string>(), resetCodes = new Dictionary<string, string>(), recoveries = new Dictionary<string, string>(), orders = new Dictionary<string, string>();
     private readonly HashSet<string> paid = new HashSet<string>(), testPasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private readonly string prefix;
     public AccountServer(string prefix) { this.prefix = prefix; listener.Prefixes.Add(prefix); }
@@ -109,11 +109,11 @@ public sealed class AccountServer
                 }
                 return new Dictionary<string, object>();
             case "verify":
-                string code_email;
-                if (!resetCodes.TryGetValue(Text(body, "code"), out code_email) || !string.Equals(code_email, email, StringComparison.OrdinalIgnoreCase)) { status = 403; return Reply("error_code", "otp_expired", "message", "The reset code is invalid or has expired."); }
+                string owner;
+                if (!resetCodes.TryGetValue(Text(body, "code"), out owner) || !string.Equals(owner, email, StringComparison.OrdinalIgnoreCase)) { status = 403; return Reply("error_code", "otp_expired", "message", "The reset code is invalid or has expired."); }
                 resetCodes.Remove(Text(body, "code"));
-                string recovery = NewToken(); recoveries[recovery] = code_email;
-                return Reply("access_token", recovery, "user", Reply("email", code_email));
+                string recovery = NewToken(); recoveries[recovery] = owner;
+                return Reply("access_token", recovery, "user", Reply("email", owner));
             case "password":
                 string recovered;
                 if (bearer == null || !recoveries.TryGetValue(bearer, out recovered)) { status = 401; return Reply("message", "The reset has expired. Request a new reset email."); }
