@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -22,12 +23,12 @@ public class AccountTests
     public void SignUpAsksForConfirmationThenReportsTheExistingAccount()
     {
         Form app = Desktop.NewApp();
-        Type windowType = Desktop.App.GetNestedType("AccountWindow", System.Reflection.BindingFlags.NonPublic);
-        Func<string, string, string, Task<string>> submit = (Func<string, string, string, Task<string>>)Delegate.CreateDelegate(typeof(Func<string, string, string, Task<string>>), app, Desktop.App.GetMethod("UpdateAccount", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic));
-        Form window = Desktop.Run(delegate { Form created = (Form)Activator.CreateInstance(windowType, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { submit, "" }, null); created.Show(); return created; });
+        Type windowType = Desktop.App.GetNestedType("AccountWindow", BindingFlags.NonPublic);
+        Func<string, string, string, Task<string>> submit = (Func<string, string, string, Task<string>>)Delegate.CreateDelegate(typeof(Func<string, string, string, Task<string>>), app, Desktop.App.GetMethod("UpdateAccount", BindingFlags.Instance | BindingFlags.NonPublic));
+        Form window = Desktop.Run(delegate { Form created = (Form)Activator.CreateInstance(windowType, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { submit, "" }, null); created.Show(); return created; });
         foreach (string expected in new[] { "Confirm your email, then sign in to start your trial.", "An account already exists for this email. Sign in instead." })
         {
-            Desktop.Run(delegate { windowType.GetMethod("SetMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(window, new object[] { true }); Desktop.Call(window, "EnterTestCredentials", true); ((Button)window.AcceptButton).PerformClick(); });
+            Desktop.Run(delegate { Desktop.Call(window, "SetMode", true); Desktop.Call(window, "EnterTestCredentials", true); ((Button)window.AcceptButton).PerformClick(); });
             Desktop.Until(delegate { return Desktop.Text(window, "message") == expected; }, expected);
             // Both replies return the window to sign-in mode.
             Assert.Equal("Sign in", Desktop.Text(window, "primary"));
