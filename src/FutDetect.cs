@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -370,7 +369,7 @@ internal sealed class FutDetect : Form
     {
         // .NET Framework 4.5 does not enable TLS 1.2 by default. This assignment replaces the
         // enabled set with TLS 1.2 alone for every connection in the process.
-        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) { Log(e.Exception.ToString()); };
         AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs e) { Log(Convert.ToString(e.ExceptionObject)); };
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
