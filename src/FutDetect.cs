@@ -745,8 +745,7 @@ internal sealed class FutDetect : Form
                 return;
             try
             {
-                var serializer = new JavaScriptSerializer();
-                ScoutUpdate data = serializer.Deserialize<ScoutUpdate>(e.Data);
+                ScoutUpdate data = new JavaScriptSerializer().Deserialize<ScoutUpdate>(e.Data);
                 if (data != null)
                     PostScoutUpdate(worker, data.platform, data.status);
             }
